@@ -100,6 +100,40 @@ public static partial class RelayAccessId
         return CryptographicOperations.FixedTimeEquals(provided, derived);
     }
 
+    public static bool TryFromHostSecret(string hostSecret, out string accessId)
+    {
+        accessId = string.Empty;
+        if (hostSecret is null || hostSecret.Length != HostSecretByteCount * 2)
+        {
+            return false;
+        }
+
+        Span<byte> secret = stackalloc byte[HostSecretByteCount];
+        for (var index = 0; index < secret.Length; index++)
+        {
+            if (!TryDecodeHexNibble(hostSecret[2 * index], out var high) ||
+                !TryDecodeHexNibble(hostSecret[2 * index + 1], out var low))
+            {
+                return false;
+            }
+
+            secret[index] = (byte)((high << 4) | low);
+        }
+
+        // The access ID is public and the secret is not, so the ID is derived one way through
+        // SHA-256 and masked to the alphabet as Generate does.
+        Span<byte> digest = stackalloc byte[SHA256.HashSizeInBytes];
+        SHA256.HashData(secret, digest);
+        Span<char> characters = stackalloc char[SymbolCount];
+        for (var index = 0; index < characters.Length; index++)
+        {
+            characters[index] = Alphabet[digest[index] & 0x1F];
+        }
+
+        accessId = new string(characters);
+        return true;
+    }
+
     private static bool TryDecodeHexNibble(char value, out int nibble)
     {
         if (value is >= '0' and <= '9')
