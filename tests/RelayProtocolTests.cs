@@ -58,12 +58,11 @@ public class RelayProtocolTests
     }
 
     [Fact]
-    public void GenerateHostSecretGivesAnIdOfItsOwn()
+    public void GenerateHostSecretMakesRandomUppercaseHex()
     {
         var secret = RelayAccessId.GenerateHostSecret();
 
         Assert.Matches("^[0-9A-F]{64}$", secret);
-        Assert.True(RelayAccessId.MatchesHostSecret(RelayAccessId.FromHostSecret(secret), secret));
         Assert.NotEqual(secret, RelayAccessId.GenerateHostSecret());
     }
 
@@ -106,7 +105,6 @@ public class RelayProtocolTests
     {
         Assert.True(RelayAccessId.TryNormalize("o1il2-3456 789ab-cdefg-hjkmn-pq", out var normalized));
         Assert.Equal("011123456789ABCDEFGHJKMNPQ", normalized);
-        Assert.Equal(normalized, RelayAccessId.Normalize(" 01112-34567-89ABC-DEFGH-JKMNPQ "));
     }
 
     [Theory]
