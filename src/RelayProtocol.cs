@@ -40,7 +40,7 @@ public static class RelayProtocol
     }
 }
 
-public static partial class RelayAccessId
+public static class RelayAccessId
 {
     private const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
     private const int SymbolCount = 26;
